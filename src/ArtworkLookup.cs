@@ -19,6 +19,11 @@ public static partial class ArtworkLookup
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(6) };
     private static readonly Dictionary<string, string?> Cache = new();
     private const float SameCover = 0.05f; // mean difference per channel, 0–1
+    // The catalogues' search addresses, from the settings ARTWORK_ITUNES_URL and ARTWORK_DEEZER_URL.
+    private static string ITunesUrl =>
+        Environment.GetEnvironmentVariable("ARTWORK_ITUNES_URL") ?? "https://itunes.apple.com/search";
+    private static string DeezerUrl =>
+        Environment.GetEnvironmentVariable("ARTWORK_DEEZER_URL") ?? "https://api.deezer.com/search";
 
     // The cover URL, or null when nothing that looks like the track is found.
     public static async Task<string?> FindAsync(string title, string artist,
@@ -68,7 +73,7 @@ public static partial class ArtworkLookup
     private static async Task<IEnumerable<Candidate>> ITunesAsync(
         string term, string entity, string country)
     {
-        var json = await GetJsonAsync($"https://itunes.apple.com/search?term="
+        var json = await GetJsonAsync($"{ITunesUrl}?term="
             + $"{Uri.EscapeDataString(term)}&media=music&entity={entity}&country={country}&limit=8");
         return json?["results"]?.AsArray().Select(r =>
         {
@@ -82,7 +87,7 @@ public static partial class ArtworkLookup
 
     private static async Task<IEnumerable<Candidate>> DeezerAsync(string query)
     {
-        var json = await GetJsonAsync($"https://api.deezer.com/search?q="
+        var json = await GetJsonAsync($"{DeezerUrl}?q="
             + $"{Uri.EscapeDataString(query)}&limit=8");
         return json?["data"]?.AsArray().Select(r =>
         {
@@ -108,6 +113,9 @@ public static partial class ArtworkLookup
     private static async Task<string?> PickByLookAsync(List<Candidate> candidates,
                                                        float[] reference)
     {
+        // With no candidate there is nothing to compare, and MinBy would throw.
+        if (candidates.Count == 0)
+            return null;
         var scored = await Task.WhenAll(candidates.Select(async c =>
         {
             try
