@@ -46,7 +46,7 @@ def itunes(args):
         if entity == "song":
             r["trackName"] = t["title"]
         results.append(r)
-    return {"results": results}
+    return results
 
 
 def deezer(args):
@@ -56,10 +56,10 @@ def deezer(args):
         match = lambda t: all(plain(v) in plain(t[FIELDS.get(k, k)]) for k, v in filters)
     else:
         match = lambda t: words_match(q.split(), t)
-    return {"data": [{"title": t["title"], "artist": {"name": t["artist"]},
-                      "album": {"title": t["album"], "cover_medium": f"{BASE}/250x250/{t['cover']}",
-                                "cover_xl": f"{BASE}/1000x1000/{t['cover']}"}}
-                     for t in TRACKS if match(t)]}
+    return [{"title": t["title"], "artist": {"name": t["artist"]},
+             "album": {"title": t["album"], "cover_medium": f"{BASE}/250x250/{t['cover']}",
+                       "cover_xl": f"{BASE}/1000x1000/{t['cover']}"}}
+            for t in TRACKS if match(t)]
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -69,10 +69,9 @@ class Handler(BaseHTTPRequestHandler):
         parts = url.path.strip("/").split("/")
         covers = {t["cover"] for t in TRACKS}
         if url.path in ("/itunes/search", "/deezer/search"):
-            found = itunes(args) if parts[0] == "itunes" else deezer(args)
-            key = "results" if parts[0] == "itunes" else "data"
-            found[key] = found[key][:int(args.get("limit", 50))]
-            self.send(200, "application/json", json.dumps(found).encode())
+            key, found = ("results", itunes(args)) if parts[0] == "itunes" else ("data", deezer(args))
+            body = {key: found[:int(args.get("limit", 50))]}
+            self.send(200, "application/json", json.dumps(body).encode())
         elif len(parts) == 3 and parts[0] == "covers" and parts[2] in covers:
             with open(os.path.join(HERE, parts[2]), "rb") as f:
                 self.send(200, "image/png", f.read())
