@@ -58,7 +58,7 @@ public static partial class ArtworkLookup
             ITunesAsync($"{artist} {title}", "song", "fr"),
             ITunesAsync($"{artist} {title}", "song", "us"),
             DeezerAsync($"artist:\"{artist}\" track:\"{title}\""),
-            DeezerAsync($"{artist} {Clean(title)}"),
+            DeezerAsync($"{artist} {Decorations().Replace(title, "")}"),
         };
         if (album.Length > 0)
         {

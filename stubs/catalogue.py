@@ -5,8 +5,8 @@
 #   /itunes/search?term=&entity=song|album&country=&limit=   (ARTWORK_ITUNES_URL)
 #   /deezer/search?q=&limit=                                 (ARTWORK_DEEZER_URL)
 #   /covers/SIZE/FILE                                        the cover FILE, whatever SIZE says
-# A word, or a field's value in q (artist:"…" track:"…" album:"…"), matches where, brought to
-# lowercase letters and digits without accents, it stands in the entry's fields brought to the same form.
+# Brought to lowercase letters and digits without accents, a word matches where it is a word of the
+# entry's fields, and a field's value in q (artist:"…" track:"…" album:"…") where it stands in that field.
 import json
 import os
 import re
@@ -29,8 +29,8 @@ def plain(s):
 
 
 def words_match(words, track):
-    fields = [plain(track[k]) for k in ("title", "artist", "album")]
-    return all(any(plain(w) in f for f in fields) for w in words)
+    fields = {plain(w) for k in ("title", "artist", "album") for w in track[k].split()}
+    return all(plain(w) in fields for w in words)
 
 
 def itunes(args):
