@@ -122,17 +122,17 @@ public static partial class ArtworkLookup
                 var f = await FingerprintAsync(await Http.GetByteArrayAsync(c.ThumbUrl));
                 // A thumbnail that fails to download or decode scores float.MaxValue, so it can
                 // never pass SameCover.
-                return (c.Url, f == null ? float.MaxValue : Distance(f, reference));
+                return (c.Url, Score: f == null ? float.MaxValue : Distance(f, reference));
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
-                return (c.Url, float.MaxValue);
+                return (c.Url, Score: float.MaxValue);
             }
         }));
-        var best = scored.MinBy(s => s.Item2);
+        var best = scored.MinBy(s => s.Score);
         // The mean per-channel difference over the 768 values must stay under 0.05, so their
         // absolute differences must total under 38.4.
-        return best.Item2 < SameCover ? best.Url : null;
+        return best.Score < SameCover ? best.Url : null;
     }
 
     private static string? PickByName(List<Candidate> candidates, string title,

@@ -46,15 +46,15 @@ public static class Program
     // The event's type, then the fields it carries; the artwork as its size.
     private static string Describe(CoreEvent e)
     {
-        var fields = new (string, object?)[]
+        var fields = new (string Name, object? Value)[]
         {
             ("name", e.Name), ("client", e.Client), ("title", e.Title), ("artist", e.Artist),
             ("album", e.Album), ("artwork", e.Artwork == null ? null : $"{e.Artwork.Length} bytes"),
             ("position", e.Position), ("duration", e.Duration), ("volume", e.Volume),
             ("playing", e.Playing), ("error", e.Error),
         };
-        return string.Join(" ", fields.Where(f => f.Item2 is not (null or 0.0 or false))
-                                      .Select(f => FormattableString.Invariant($"{f.Item1}={f.Item2}"))
+        return string.Join(" ", fields.Where(f => f.Value is not (null or 0.0 or false))
+                                      .Select(f => FormattableString.Invariant($"{f.Name}={f.Value}"))
                                       .Prepend(e.Type));
     }
 
