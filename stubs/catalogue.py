@@ -29,8 +29,8 @@ def plain(s):
 
 
 def words_match(words, track):
-    fields = {plain(w) for k in ("title", "artist", "album") for w in track[k].split()}
-    return all(plain(w) in fields for w in words)
+    entry_words = {plain(w) for k in ("title", "artist", "album") for w in track[k].split()}
+    return all(plain(w) in entry_words for w in words)
 
 
 def itunes(args):
